@@ -204,7 +204,7 @@ public static class KnxProdReader
                         Number: child.Attribute("Number")?.Value ?? "",
                         ProductRefId: child.Attribute("ProductRefId")?.Value ?? "",
                         Hardware2ProgramRefId: child.Attribute("Hardware2ProgramRefId")?.Value ?? "",
-                        SectionPath: path.ToList()));
+                        CatalogPath: path.ToList()));
             }
         }
     }
@@ -236,7 +236,7 @@ public static class KnxProdReader
                     Id: hw.Attribute("Id")!.Value, Name: hw.Attribute("Name")?.Value ?? "",
                     SerialNumber: hw.Attribute("SerialNumber")?.Value ?? "",
                     VersionNumber: ParseInt(hw.Attribute("VersionNumber")?.Value),
-                    BusCurrent: ParseInt(hw.Attribute("BusCurrent")?.Value),
+                    BusCurrentMa: ParseInt(hw.Attribute("BusCurrent")?.Value),
                     HasIndividualAddress: ParseBool(hw.Attribute("HasIndividualAddress")?.Value),
                     HasApplicationProgram: ParseBool(hw.Attribute("HasApplicationProgram")?.Value),
                     Products: products, Programs: hw2Programs));
@@ -326,13 +326,13 @@ public static class KnxProdReader
         return new ComObject(Id: id, Number: ParseInt(c.Attribute("Number")?.Value),
             Name: c.Attribute("Name")?.Value ?? "", Text: c.Attribute("Text")?.Value ?? "",
             FunctionText: c.Attribute("FunctionText")?.Value ?? "",
-            ObjectSize: c.Attribute("ObjectSize")?.Value ?? "", Dpt: dpt ?? "",
-            CommunicationFlag: ParseFlag(c.Attribute("CommunicationFlag")?.Value),
-            ReadFlag: ParseFlag(c.Attribute("ReadFlag")?.Value),
-            WriteFlag: ParseFlag(c.Attribute("WriteFlag")?.Value),
-            TransmitFlag: ParseFlag(c.Attribute("TransmitFlag")?.Value),
-            UpdateFlag: ParseFlag(c.Attribute("UpdateFlag")?.Value),
-            ReadOnInitFlag: ParseFlag(c.Attribute("ReadOnInitFlag")?.Value));
+            ObjectSize: c.Attribute("ObjectSize")?.Value ?? "", DatapointType: dpt ?? "",
+            Communication: ParseFlag(c.Attribute("CommunicationFlag")?.Value),
+            Read: ParseFlag(c.Attribute("ReadFlag")?.Value),
+            Write: ParseFlag(c.Attribute("WriteFlag")?.Value),
+            Transmit: ParseFlag(c.Attribute("TransmitFlag")?.Value),
+            Update: ParseFlag(c.Attribute("UpdateFlag")?.Value),
+            ReadOnInit: ParseFlag(c.Attribute("ReadOnInitFlag")?.Value));
     }
 
     /// <summary>
@@ -393,7 +393,7 @@ public static class KnxProdReader
 
         return new Parameter(Id: p.Attribute("Id")?.Value ?? "", Name: p.Attribute("Name")?.Value ?? "",
             Text: p.Attribute("Text")?.Value, Value: p.Attribute("Value")?.Value,
-            ParameterType: paramType, Offset: offset, BitOffset: bitOffset, SizeInBits: sizeBits);
+            ParameterType: paramType, Offset: offset, BitOffset: bitOffset, SizeInBit: sizeBits);
     }
 
     private static LoadProcedure ParseLoadProcedure(XElement lp)

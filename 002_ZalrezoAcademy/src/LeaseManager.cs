@@ -15,7 +15,7 @@ public sealed partial class LeaseManager : IAsyncDisposable
 {
     /// <summary>
     ///   Vor dem Tokenende (= Offline-Fensterende) meldet <see cref="Status"/> ab hier
-    ///   <see cref="LeaseState.OfflineWarning"/>. Nutzer/*-in kann noch in Projekte schauen,
+    ///   <see cref="LeaseState.GraceRunningOut"/>. Nutzer/*-in kann noch in Projekte schauen,
     ///   eine Kalkulation sollte aber gespeichert/erledigt sein – der Host-Gate entscheidet.
     /// </summary>
     public static readonly TimeSpan GraceWarning = TimeSpan.FromMinutes(5);
@@ -359,10 +359,10 @@ public sealed partial class LeaseManager : IAsyncDisposable
         // In den letzten Minuten vor dem Tokenablauf mit Warnung.
         bool withWarning = remaining <= GraceWarning;
         SetStatus(new LeaseStatus(
-            withWarning ? LeaseState.OfflineWarning : LeaseState.OfflineGrace,
+            withWarning ? LeaseState.GraceRunningOut : LeaseState.Offline,
             LeaseId: lease?.Id,
             TokenExpiresAt: payload.ExpiresAt,
-            OfflineRemaining: remaining));
+            GraceRemaining: remaining));
         return true;
     }
 
@@ -372,7 +372,7 @@ public sealed partial class LeaseManager : IAsyncDisposable
         if (e.Is("no_seat_available"))
         {
             ClearLease();
-            SetStatus(new LeaseStatus(LeaseState.NoSeatAvailable, e.ErrorCode, e.Message,
+            SetStatus(new LeaseStatus(LeaseState.NoSeat, e.ErrorCode, e.Message,
                 Seats: e.Seats, InUse: e.InUse));
             return true;
         }

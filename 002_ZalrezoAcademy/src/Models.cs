@@ -23,7 +23,7 @@ public sealed record LeaseStatus(
     public static LeaseStatus Inactive { get; } = new(LeaseState.Inactive);
 
     /// <summary>True when licensed for Academy educator use.</summary>
-    public bool IsLicensed => State is LeaseState.Active or LeaseState.Grace or LeaseState.SeatsExhausted;
+    public bool IsLicensed => State is LeaseState.Licensed or LeaseState.Offline or LeaseState.GraceRunningOut or LeaseState.NoSeat;
 }
 
 /// <summary>Raised after the client refreshes (or drops) its cached <see cref="LeaseStatus"/>.</summary>
