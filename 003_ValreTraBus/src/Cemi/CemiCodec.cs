@@ -73,7 +73,7 @@ public static class CemiCodec
                     // A one-octet APDU carries its value in the low 6 bits of the APCI octet (0x81
                     // gives payload [0x01]). Longer APDUs carry it in the octets after that.
                     var payload = npduLen <= 1 ? new[] { (byte)(apdu[0] & 0x3F) } : apdu.AsSpan(1).ToArray();
-                    return new Telegram(src, dst, group, apci, payload, tc, seq, rawApci, apdu, false, ctrl2, tpci);
+                    return new Telegram(src, dst, group, apci, payload, tc, seq, rawApci, apdu, npduLen > 1, ctrl2, tpci);
                 }
         }
     }
