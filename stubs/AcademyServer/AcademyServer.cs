@@ -102,6 +102,7 @@ public static partial class AcademyServer
         });
 
         MapProjects(authed, state);
+        MapAssignments(authed, state);
         return app;
     }
 
@@ -120,6 +121,7 @@ public static partial class AcademyServer
                 return Error(400, AcademyErrorCodes.InvalidRequest, "name fehlt.");
             lock (state)
             {
+                if (assignment_id is { } aid && StartCheck(state, Me(ctx), aid) is { } refused) return refused;
                 var project = state.NewProject(Me(ctx).Id, name, data, assignment_id);
                 return Results.Json(project.Info(), statusCode: 201);
             }

@@ -239,6 +239,116 @@ public sealed class AcademyTests(AcademyFixture server) : IClassFixture<AcademyF
         Assert.Null(await sync.RefreshLinkAsync(file));
     }
 
+    private async Task<AssignmentInfo> NewAssignment(AcademyClient teacher, string title, byte[]? template = null)
+    {
+        var cls = Assert.Single((await teacher.ListClassesAsync()).Classes);
+        var draft = new AssignmentDraft(title, "Beschreibung", DateTimeOffset.Now.AddDays(-1), "Notizen");
+        var assignment = await teacher.CreateAssignmentAsync(cls.Id, draft);
+        return template is null ? assignment : await teacher.SetAssignmentTemplateAsync(assignment.Id, template, "vorlage.csproj");
+    }
+
+    private static async Task<AssignmentInfo> Listed(AcademyClient client, long id) =>
+        (await client.ListAssignmentsAsync()).Assignments.Single(a => a.Id == id);
+
+    [Fact]
+    public async Task An_assignment_is_set_started_submitted_graded_and_returned()
+    {
+        using var teacher = await SignIn("lehrer");
+        using var anna = await SignIn("anna");
+        Assert.Equal(("E1a", 2), ((await teacher.ListClassesAsync()).Classes[0].Name, (await teacher.ListClassesAsync()).Classes[0].StudentCount));
+        var assignment = await NewAssignment(teacher, "Schaltung", "vorlage"u8.ToArray());
+        Assert.Equal(("vorlage.csproj", 7L), (assignment.Template!.Name, assignment.Template.Size));
+        var attachment = await teacher.AddAttachmentAsync(assignment.Id, "plan.pdf", [1, 2, 3]);
+
+        var open = await Listed(anna, assignment.Id);
+        Assert.Equal((AssignmentStatuses.Open, true, "E1a"), (open.Status, open.HasTemplate, open.Class.Name));
+        Assert.Equal(attachment, Assert.Single(open.Attachments!));
+        Assert.Null(open.GradingNotes);
+
+        var sync = new ProjectSync(anna);
+        var file = Path.Combine(_dir, "Schaltung.csproj");
+        var link = await sync.StartAssignmentAsync(assignment.Id, file, "Schaltung");
+        Assert.Equal(("vorlage", assignment.Id), (File.ReadAllText(file), link.AssignmentId));
+        Assert.Equal(link.ProjectId, (await Listed(anna, assignment.Id)).ProjectId);
+        Assert.Equal(AssignmentStatuses.InProgress, (await Listed(anna, assignment.Id)).Status);
+        Assert.Equal([1, 2, 3], await anna.GetAssignmentAttachmentAsync(assignment.Id, attachment.Id));
+        Assert.Equal("vorlage"u8.ToArray(), await anna.GetAssignmentTemplateAsync(assignment.Id));
+
+        File.WriteAllText(file, "fertig");
+        var submission = await sync.SubmitAsync(assignment.Id, file);
+        Assert.Equal((2, true), (submission.Version, submission.Late));
+        Assert.True(ProjectSync.LoadLink(file)!.ReadOnly);
+        Assert.True((await anna.GetProjectAsync(link.ProjectId)).ReadOnly);
+
+        var inbox = Assert.Single((await teacher.ListSubmissionsAsync(assignment.Id)).Submissions);
+        Assert.Equal("Anna Albers", inbox.Student!.DisplayName);
+        Assert.Equal("fertig"u8.ToArray(), await teacher.GetSubmissionContentAsync(inbox.Id));
+        var graded = await teacher.GradeSubmissionAsync(inbox.Id, "1", "Gut");
+        Assert.Equal(("1", "Gut"), (graded.Grade, graded.Feedback));
+        Assert.NotNull(graded.GradedAt);
+        var teaching = await Listed(teacher, assignment.Id);
+        Assert.Equal((AssignmentStatuses.Teaching, 1, 0, 1, "Notizen"),
+            (teaching.Status, teaching.SubmissionCount, teaching.UngradedCount, teaching.StartedCount, teaching.GradingNotes));
+        var seen = await Listed(anna, assignment.Id);
+        Assert.Equal((AssignmentStatuses.Graded, "1"), (seen.Status, seen.Submission!.Grade));
+
+        await teacher.ReturnSubmissionAsync(inbox.Id);
+        Assert.False((await sync.RefreshLinkAsync(file))!.ReadOnly);
+        File.WriteAllText(file, "verbessert");
+        Assert.Equal(3, (await sync.SaveAsync(file)).Version);
+    }
+
+    [Fact]
+    public async Task Starting_an_assignment_without_a_template()
+    {
+        using var teacher = await SignIn("lehrer");
+        using var ben = await SignIn("ben");
+        var assignment = await NewAssignment(teacher, "Ohne Vorlage");
+        var sync = new ProjectSync(ben);
+
+        var refused = await Assert.ThrowsAsync<AcademyApiException>(
+            () => sync.StartAssignmentAsync(assignment.Id, Path.Combine(_dir, "a.csproj"), "Leer"));
+        Assert.True(refused.Is(AcademyErrorCodes.NoTemplate));
+        Assert.Null(await ben.GetAssignmentTemplateAsync(assignment.Id));
+
+        var first = await sync.StartAssignmentAsync(assignment.Id, Path.Combine(_dir, "a.csproj"), "Leer", () => "leer"u8.ToArray());
+        Assert.Equal(("Leer", assignment.Id), (first.Name, first.AssignmentId));
+        var second = await sync.StartAssignmentAsync(assignment.Id, Path.Combine(_dir, "b.csproj"), "Leer", () => "anders"u8.ToArray());
+        Assert.Equal(first.ProjectId, second.ProjectId);
+        Assert.Equal("leer", File.ReadAllText(Path.Combine(_dir, "b.csproj")));
+        var again = await Assert.ThrowsAsync<AcademyApiException>(() => ben.CreateProjectAsync("x", [1], assignment.Id));
+        Assert.True(again.Is(AcademyErrorCodes.AlreadyStarted));
+    }
+
+    [Fact]
+    public async Task Assignment_error_paths_and_teacher_changes()
+    {
+        using var teacher = await SignIn("lehrer");
+        using var anna = await SignIn("anna");
+        var assignment = await NewAssignment(teacher, "Fehler", [9]);
+        async Task<string> Code(Func<Task> call) => (await Assert.ThrowsAnyAsync<AcademyApiException>(call)).ErrorCode;
+
+        Assert.Equal(AcademyErrorCodes.NotStarted, await Code(() => anna.SubmitAsync(assignment.Id, 1)));
+        var project = (await anna.StartAssignmentAsync(assignment.Id)).Project;
+        Assert.IsType<VersionConflictException>(await Record.ExceptionAsync(() => anna.SubmitAsync(assignment.Id, 7)));
+        await anna.SubmitAsync(assignment.Id, project.Version);
+        Assert.Equal(AcademyErrorCodes.AlreadySubmitted, await Code(() => anna.SubmitAsync(assignment.Id, project.Version)));
+        Assert.Equal(AcademyErrorCodes.ReadOnly, await Code(() => anna.SaveProjectAsync(project.Id, [1], project.Version)));
+        Assert.Equal(AcademyErrorCodes.HasSubmissions, await Code(() => teacher.DeleteAssignmentAsync(assignment.Id)));
+        Assert.Equal(AcademyErrorCodes.Forbidden, await Code(() => anna.ListClassesAsync()));
+        Assert.Equal(AcademyErrorCodes.Forbidden, await Code(() => anna.ListSubmissionsAsync(assignment.Id)));
+
+        var other = await NewAssignment(teacher, "Entwurf");
+        var updated = await teacher.UpdateAssignmentAsync(other.Id, new AssignmentDraft("Neu", null, null, null));
+        Assert.Equal(("Neu", "", (DateTimeOffset?)null), (updated.Title, updated.Description, updated.DueAt));
+        var attachment = await teacher.AddAttachmentAsync(other.Id, "a.txt", [1]);
+        await teacher.DeleteAttachmentAsync(other.Id, attachment.Id);
+        Assert.Empty((await Listed(teacher, other.Id)).Attachments!);
+        Assert.Equal(AcademyErrorCodes.NotFound, await Code(() => teacher.DeleteAttachmentAsync(other.Id, attachment.Id)));
+        await teacher.DeleteAssignmentAsync(other.Id);
+        Assert.DoesNotContain((await teacher.ListAssignmentsAsync()).Assignments, a => a.Id == other.Id);
+    }
+
     [Fact]
     public void SessionStore_saves_loads_and_clears_the_token()
     {
