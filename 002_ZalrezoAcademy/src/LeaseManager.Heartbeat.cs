@@ -24,11 +24,7 @@ public sealed partial class LeaseManager
             var resp = await _client.HeartbeatAsync(lease.Id, ct).ConfigureAwait(false);
             return ApplyLease(resp);
         }
-        catch (AcademyOfflineException)
-        {
-            return GoOffline();
-        }
-        catch (AcademyApiException e) when (e.IsServerError)
+        catch (Exception e) when (e is AcademyOfflineException or AcademyApiException { IsServerError: true })
         {
             return GoOffline();
         }
@@ -73,11 +69,7 @@ public sealed partial class LeaseManager
         {
             return ApplyLease(await _client.AcquireLeaseAsync(_device, ct).ConfigureAwait(false));
         }
-        catch (AcademyOfflineException)
-        {
-            return GoOffline();
-        }
-        catch (AcademyApiException e) when (e.IsServerError)
+        catch (Exception e) when (e is AcademyOfflineException or AcademyApiException { IsServerError: true })
         {
             return GoOffline();
         }

@@ -64,8 +64,7 @@ public static partial class AcademyServer
             lock (state)
             {
                 if (Teaching(state, ctx, id, out var a) is { } refused) return refused;
-                if (sha.Length > 0 && !sha.Equals(AcademyClient.Sha256Hex(data), StringComparison.OrdinalIgnoreCase))
-                    return Error(400, AcademyErrorCodes.ChecksumMismatch, "Die Prüfsumme passt nicht zum Inhalt.");
+                if (ChecksumRefused(sha, data) is { } mismatch) return mismatch;
                 (a.TemplateName, a.Template) = (string.IsNullOrWhiteSpace(name) ? "vorlage" : name, data);
                 return Results.Json(state.Info(a, Me(ctx)));
             }
@@ -131,9 +130,7 @@ public static partial class AcademyServer
                     return Error(409, AcademyErrorCodes.NotStarted, "Die Aufgabe wurde noch nicht begonnen.");
                 if (state.SubmissionOf(me.Id, id) is not null)
                     return Error(409, AcademyErrorCodes.AlreadySubmitted, "Die Aufgabe ist schon abgegeben.");
-                if (version != project.Version)
-                    return Error(412, AcademyErrorCodes.VersionConflict, "Abgegeben wird nur der letzte Stand.",
-                        new() { ["server_version"] = project.Version, ["server_updated_at"] = project.UpdatedAt });
+                if (version != project.Version) return Conflict(project, "Abgegeben wird nur der letzte Stand.");
                 var now = DateTimeOffset.UtcNow;
                 var submission = new Submission
                 {

@@ -145,11 +145,8 @@ public static partial class AcademyServer
                 if (!int.TryParse(ifMatch, out var baseVersion))
                     return Error(428, AcademyErrorCodes.PreconditionRequired, "If-Match mit der Basisversion fehlt.");
                 if (p.ReadOnly) return Error(403, AcademyErrorCodes.ReadOnly, "Das Projekt ist schreibgeschützt.");
-                if (baseVersion != p.Version)
-                    return Error(412, AcademyErrorCodes.VersionConflict, "Das Projekt wurde inzwischen geändert.",
-                        new() { ["server_version"] = p.Version, ["server_updated_at"] = p.UpdatedAt });
-                if (sha.Length > 0 && !sha.Equals(AcademyClient.Sha256Hex(data), StringComparison.OrdinalIgnoreCase))
-                    return Error(400, AcademyErrorCodes.ChecksumMismatch, "Die Prüfsumme passt nicht zum Inhalt.");
+                if (baseVersion != p.Version) return Conflict(p, "Das Projekt wurde inzwischen geändert.");
+                if (ChecksumRefused(sha, data) is { } mismatch) return mismatch;
                 p.Data = data;
                 p.Version++;
                 p.UpdatedAt = DateTimeOffset.UtcNow;
@@ -194,6 +191,15 @@ public static partial class AcademyServer
         ctx.Response.Headers["X-Content-SHA256"] = AcademyClient.Sha256Hex(data);
         return Results.Bytes(data, "application/octet-stream");
     }
+
+    private static IResult Conflict(Project p, string message) => Error(412, AcademyErrorCodes.VersionConflict, message,
+        new() { ["server_version"] = p.Version, ["server_updated_at"] = p.UpdatedAt });
+
+    /// <summary>A sent X-Content-SHA256 that doesn't fit the bytes.</summary>
+    private static IResult? ChecksumRefused(string sha, byte[] data) =>
+        sha.Length > 0 && !sha.Equals(AcademyClient.Sha256Hex(data), StringComparison.OrdinalIgnoreCase)
+            ? Error(400, AcademyErrorCodes.ChecksumMismatch, "Die Prüfsumme passt nicht zum Inhalt.")
+            : null;
 
     private static IResult Error(int status, string error, string message, Dictionary<string, object?>? extra = null)
     {

@@ -255,7 +255,8 @@ public sealed class AcademyTests(AcademyFixture server) : IClassFixture<AcademyF
     {
         using var teacher = await SignIn("lehrer");
         using var anna = await SignIn("anna");
-        Assert.Equal(("E1a", 2), ((await teacher.ListClassesAsync()).Classes[0].Name, (await teacher.ListClassesAsync()).Classes[0].StudentCount));
+        var cls = Assert.Single((await teacher.ListClassesAsync()).Classes);
+        Assert.Equal(("E1a", 2), (cls.Name, cls.StudentCount));
         var assignment = await NewAssignment(teacher, "Schaltung", "vorlage"u8.ToArray());
         Assert.Equal(("vorlage.csproj", 7L), (assignment.Template!.Name, assignment.Template.Size));
         var attachment = await teacher.AddAttachmentAsync(assignment.Id, "plan.pdf", [1, 2, 3]);
