@@ -17,7 +17,7 @@ public static partial class AcademyServer
             var me = Me(ctx);
             lock (state)
                 return Results.Json(new AssignmentList(state.Assignments.Values
-                    .Where(a => state.Class(a).TeacherId == me.Id || state.Class(a).StudentIds.Contains(me.Id))
+                    .Where(a => state.Attends(a, me.Id))
                     .Select(a => state.Info(a, me)).ToList()));
         });
         authed.MapPost("assignments", async (HttpContext ctx) =>
@@ -197,9 +197,7 @@ public static partial class AcademyServer
     /// <summary>An assignment of a class that the signed-in account teaches or attends.</summary>
     private static IResult? Member(State state, HttpContext ctx, long id, out Assignment assignment)
     {
-        var me = Me(ctx).Id;
-        if (state.Assignments.TryGetValue(id, out assignment!)
-            && (state.Class(assignment).TeacherId == me || state.Class(assignment).StudentIds.Contains(me))) return null;
+        if (state.Assignments.TryGetValue(id, out assignment!) && state.Attends(assignment, Me(ctx).Id)) return null;
         return Error(404, AcademyErrorCodes.NotFound, "Keine solche Aufgabe.");
     }
 
@@ -264,6 +262,10 @@ public static partial class AcademyServer
         public Dictionary<long, Submission> Submissions { get; } = [];
 
         public SeedClass Class(Assignment a) => Seed.Classes.First(c => c.Id == a.ClassId);
+
+        /// <summary>Whether the account teaches or attends the assignment's class.</summary>
+        public bool Attends(Assignment a, long accountId) =>
+            Class(a).TeacherId == accountId || Class(a).StudentIds.Contains(accountId);
 
         public Project? WorkingCopy(long studentId, long assignmentId) =>
             Projects.Values.FirstOrDefault(p => p.OwnerId == studentId && p.AssignmentId == assignmentId);
