@@ -20,6 +20,9 @@ public sealed class BusTests
     [InlineData("2900BCE01105080A02004020", TransportControl.DataGroup, Apci.GroupValueResponse, "20", 0)]
     // connected MemoryRead 1.1.5 -> 1.1.10 with sequence 1
     [InlineData("1100BC601105110A0346010010", TransportControl.DataConnected, Apci.MemoryRead, "0010", 1)]
+    // one-octet APDUs: GroupValueRead 1.1.5 -> 1/0/1, connected DeviceDescriptorRead type 0
+    [InlineData("1100BCE011050801010000", TransportControl.DataGroup, Apci.GroupValueRead, "00", 0)]
+    [InlineData("1100BC601105110A014300", TransportControl.DataConnected, Apci.DeviceDescriptorRead, "00", 0)]
     [InlineData("1100BC601105110A0080", TransportControl.Connect, Apci.Unknown, "", 0)]
     [InlineData("1100BC601105110A0081", TransportControl.Disconnect, Apci.Unknown, "", 0)]
     [InlineData("1100BC601105110A00CE", TransportControl.Ack, Apci.Unknown, "", 3)]

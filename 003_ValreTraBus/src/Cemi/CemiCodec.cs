@@ -146,9 +146,10 @@ public static class CemiCodec
                     int apciHigh = ((int)code >> 8) & 0x03;
                     byte apciLow = (byte)((int)code & 0xFF);
 
-                    // Group write/response values of 6 bits or less are packed into the APCI octet
-                    // unless ForceDataOctet asks for a separate data octet.
-                    if (t.Apci is Apci.GroupValueWrite or Apci.GroupValueResponse
+                    // Group write/response values of 6 bits or less, and a telegram Decode read
+                    // from a one-octet APDU, are packed into the APCI octet unless ForceDataOctet
+                    // asks for a separate data octet.
+                    if ((t.Apci is Apci.GroupValueWrite or Apci.GroupValueResponse || t.Apdu is { Length: 1 })
                         && t.Payload.Length == 1 && t.Payload[0] <= 0x3F && !t.ForceDataOctet)
                     {
                         apduBytes = [(byte)(apciLow | (t.Payload[0] & 0x3F))];
