@@ -172,6 +172,8 @@ public sealed partial class LeaseManager : IAsyncDisposable
         await _gate.WaitAsync().ConfigureAwait(false);
         try
         {
+            // A start that held the gate meanwhile may have started a new loop; it stops here too.
+            StopLoop();
             long? id;
             var active = false;
             lock (_statusLock)

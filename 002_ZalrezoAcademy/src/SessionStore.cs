@@ -61,7 +61,12 @@ public sealed class SessionStore
         }
         else
         {
-            File.WriteAllBytes(temp, data);
+            // A leftover temp file is removed, so the new one is created with owner read and write
+            // only and the token is never readable by others, before or after the move.
+            File.Delete(temp);
+            var ownerOnly = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write,
+                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite };
+            using (var file = new FileStream(temp, ownerOnly)) file.Write(data);
             // Owner read and write are set before the move, so the file at the final path already
             // carries mode 600.
             File.SetUnixFileMode(temp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
