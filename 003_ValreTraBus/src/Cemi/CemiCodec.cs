@@ -112,13 +112,13 @@ public static class CemiCodec
         }
         // Compact service codes (4-bit)
         int code4 = (rawApci >> 6) & 0x0F;
-        // Codes 0..0x0B map to the enum value code << 6, which is the same shifted form used in
+        // Codes 0..0x0A map to the enum value code << 6, which is the same shifted form used in
         // the Apci declarations.
-        if (code4 <= 0x0B) return (Apci)(code4 << 6);
+        if (code4 <= 0x0A) return (Apci)(code4 << 6);
         if (code4 == 0x0C) return Apci.DeviceDescriptorRead;
         if (code4 == 0x0D) return Apci.DeviceDescriptorResponse;
         if (code4 == 0x0E) return Apci.Restart;
-        // This is reached only for code 0x0F. Values outside the enum become Unknown.
+        // This is reached only for codes 0x0B and 0x0F. Values outside the enum become Unknown.
         return Enum.IsDefined(typeof(Apci), rawApci) ? (Apci)rawApci : Apci.Unknown;
     }
 

@@ -21,6 +21,7 @@ public sealed class GroupSecurity
     /// </summary>
     private readonly ConcurrentDictionary<ushort, ulong> _letzteEmpfangen = new();
     private long _letzteSequenz;
+    private readonly object _sequenzSperre = new();
 
     /// <summary>Die Epoche der Zeitstempel-Sequenznummer (5.1.2018 UTC).</summary>
     private static readonly DateTime Epoche = new DateTime(2018, 1, 5, 0, 0, 0, DateTimeKind.Utc);
@@ -205,14 +206,19 @@ public sealed class GroupSecurity
         // Time-based start means the numbers stay above those from earlier runs, provided the
         // clock does not move backward.
         var zeit = (long)(DateTime.UtcNow - Epoche).TotalMilliseconds;
-        var vorher = Interlocked.Increment(ref _letzteSequenz);
-        // If the clock is ahead, jump to it; otherwise keep the incremented value, which is one
-        // more than the last one handed out.
-        if (zeit > vorher)
+        // The lock makes the increment and the jump to the clock one step, so two threads in the
+        // same millisecond never hand out the same number.
+        lock (_sequenzSperre)
         {
-            Interlocked.Exchange(ref _letzteSequenz, zeit);
-            vorher = zeit;
+            var vorher = Interlocked.Increment(ref _letzteSequenz);
+            // If the clock is ahead, jump to it; otherwise keep the incremented value, which is one
+            // more than the last one handed out.
+            if (zeit > vorher)
+            {
+                Interlocked.Exchange(ref _letzteSequenz, zeit);
+                vorher = zeit;
+            }
+            return (ulong)vorher;
         }
-        return (ulong)vorher;
     }
 }
