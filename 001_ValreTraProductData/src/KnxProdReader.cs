@@ -16,7 +16,7 @@ namespace ValreTra.ProductData;
 /// </remarks>
 public static class KnxProdReader
 {
-    private static readonly XNamespace Knx = (XNamespace)"http://knx.org/xml/project/20";
+    private static readonly XNamespace Knx = "http://knx.org/xml/project/20";
 
     /// <summary>Reads every <c>M-&lt;hex&gt;/</c> manufacturer folder in a <c>.knxprod</c>.</summary>
     public static KnxProductPackage Read(string knxprodPath)
@@ -256,8 +256,8 @@ public static class KnxProdReader
         var comObjectRefDpts = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var cor in appEl.Descendants(Knx + "ComObjectRef"))
         {
-            var refIdV = cor.Attribute("RefId")?.Value;
-            if (string.IsNullOrEmpty(refIdV))
+            var comObjectId = cor.Attribute("RefId")?.Value;
+            if (string.IsNullOrEmpty(comObjectId))
             {
                 continue;
             }
@@ -267,7 +267,7 @@ public static class KnxProdReader
             {
                 // TryAdd keeps the first DatapointType when several ComObjectRefs point at the
                 // same ComObject, so later refs never overwrite it.
-                comObjectRefDpts.TryAdd(refIdV, dpt);
+                comObjectRefDpts.TryAdd(comObjectId, dpt);
             }
         }
 
@@ -319,14 +319,13 @@ public static class KnxProdReader
     private static ComObject ParseComObject(XElement c, IReadOnlyDictionary<string, string> dpts)
     {
         var id = c.Attribute("Id")?.Value ?? "";
-        string? dpt;
         // A ComObject with no matching ComObjectRef DatapointType gets an empty Dpt, never null;
         // the first ref seen for an id wins because the map is filled with TryAdd.
-        dpt = dpts.TryGetValue(id, out var rawDpt) ? FormatDpt(rawDpt) : "";
+        var dpt = dpts.TryGetValue(id, out var rawDpt) ? FormatDpt(rawDpt) : "";
         return new ComObject(Id: id, Number: ParseInt(c.Attribute("Number")?.Value),
             Name: c.Attribute("Name")?.Value ?? "", Text: c.Attribute("Text")?.Value ?? "",
             FunctionText: c.Attribute("FunctionText")?.Value ?? "",
-            ObjectSize: c.Attribute("ObjectSize")?.Value ?? "", DatapointType: dpt ?? "",
+            ObjectSize: c.Attribute("ObjectSize")?.Value ?? "", DatapointType: dpt,
             Communication: ParseFlag(c.Attribute("CommunicationFlag")?.Value),
             Read: ParseFlag(c.Attribute("ReadFlag")?.Value),
             Write: ParseFlag(c.Attribute("WriteFlag")?.Value),
