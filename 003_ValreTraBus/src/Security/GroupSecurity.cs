@@ -55,7 +55,7 @@ public sealed class GroupSecurity
         if (!_schluessel.TryGetValue(klar.Destination.Raw, out var key)) return klar;
 
         // Skips the nine cEMI header bytes before the APCI, leaving APCI plus data.
-        var apdu = CemiCodec.Encode(0x29, klar)[9..]; /* APCI + Daten */
+        var apdu = CemiCodec.Encode(CemiCodec.MessageCodeLDataInd, klar)[9..]; /* APCI + Daten */
         var nonce = new byte[6];
         DataSecurity.WriteUInt48(nonce, NaechsteSequenz());
 
@@ -71,7 +71,7 @@ public sealed class GroupSecurity
         var (verschluesselt, verschluesselterMac) = DataSecurity.Crypt(key, ctr, apdu, mac);
 
         /* Secure-Daten: SCF | Senderseriennummer(6) | Datenfeld | Daten-MAC(4) */
-        var secure = new byte[1 + 6 + verschluesselt.Length + 4];
+        var secure = new byte[1 + 6 + verschluesselt.Length + DataSecurity.MacLength];
         secure[0] = scf;
         nonce.CopyTo(secure, 1);
         verschluesselt.CopyTo(secure, 7);
@@ -85,7 +85,7 @@ public sealed class GroupSecurity
 
         return klar with
         {
-            Apci = Apci.SecureService, RawApci = 0x3F1, Payload = secure,
+            Apci = Apci.SecureService, RawApci = (int)Apci.SecureService, Payload = secure,
             Apdu = secureApdu, ForceDataOctet = false, Transport = TransportControl.DataGroup, Sequence = 0,
             Ctrl2 = 0xE0, RawTpci = 0x03
         };
@@ -165,20 +165,20 @@ public sealed class GroupSecurity
 
         /* Den entschlüsselten APCI auf das Gruppentelegramm abbilden. */
         var puffer = new byte[10 + plainApdu.Length - 1];
-        puffer[0] = 0x29; puffer[1] = 0; puffer[2] = 0xBC;
+        puffer[0] = CemiCodec.MessageCodeLDataInd; puffer[1] = 0; puffer[2] = 0xBC;
         puffer[3] = sicher.Ctrl2;
         puffer[4] = (byte)(sicher.Source.Raw >> 8); puffer[5] = (byte)sicher.Source.Raw;
         puffer[6] = (byte)(ga >> 8); puffer[7] = (byte)ga;
         puffer[8] = (byte)(plainApdu.Length - 1);
         plainApdu.AsSpan().CopyTo(puffer.AsSpan(9));
-        var ct = CemiCodec.Decode(puffer, out _);
-        if (ct is null)
+        var entschluesselt = CemiCodec.Decode(puffer, out _);
+        if (entschluesselt is null)
         {
             Log?.Invoke($"[Secure] {sicher.Destination.ToGroup3()}: entschluesselt, aber nicht lesbar.");
             return null;
         }
-        Log?.Invoke($"[Secure] {ct.Source.ToIndividual()} → {ct.Destination.ToGroup3()}: {ct.Apci} entschluesselt empfangen.");
-        return ct;
+        Log?.Invoke($"[Secure] {entschluesselt.Source.ToIndividual()} → {entschluesselt.Destination.ToGroup3()}: {entschluesselt.Apci} entschluesselt empfangen.");
+        return entschluesselt;
     }
 
     /// <summary>
