@@ -3,8 +3,8 @@ namespace Zalrezo.Academy;
 using System.Text.Json;
 
 /// <summary>
-/// Lädt, speichert und checkt Projekte in die Academy ein – die Backend-Helfer der Agent-Hosts
-/// (agent/GUI-IMPLEMENTIERUNGSPLAN.md §5). Jedes Projekt einer Workbench ist
+/// Lädt, speichert und checkt Projekte in die Academy ein – die Backend-Helfer der Agent-Hosts.
+/// Jedes Projekt einer Workbench ist
 /// eine eigene Akademie-Zeile; zur Verknüpfung liegt neben der lokalen .csproj eine kleine
 /// <c>*.academy.json</c> mit Projektnummer, Revision und Prüfsumme.
 /// </summary>
@@ -81,7 +81,7 @@ public sealed class ProjectSync
     }
 
     /// <summary>
-    /// Änderungen der belegten .csproj hochladen (§5.2). Unveränderte Datei ⇒ kein Upload,
+    /// Änderungen der belegten .csproj hochladen. Unveränderte Datei ⇒ kein Upload,
     /// die bestehende Koppelung gilt. Versionskonflikte des Servers werden weitergereicht.
     /// </summary>
     public async Task<CloudLink> SaveAsync(string projectFile, CancellationToken ct = default)
@@ -100,7 +100,7 @@ public sealed class ProjectSync
         return Remember(projectFile, info);
     }
 
-    /// <summary>Konfliktanzeige „Trotzdem speichern" (GUI-Plan §6.2.2): Datei gegen die
+    /// <summary>Konfliktanzeige „Trotzdem speichern": Datei gegen die
     /// Server-Version hochladen und neu verknüpfen.</summary>
     public async Task<CloudLink> SaveOverwritingAsync(string projectFile,
         VersionConflictException conflict, CancellationToken ct = default)
@@ -116,14 +116,14 @@ public sealed class ProjectSync
     }
 
     /// <summary>
-    /// Konflikt-Choice „Als Kopie speichern" (GUI-Plan §6.2.2): die Datei als eigenständiges
+    /// Konflikt-Choice „Als Kopie speichern": die Datei als eigenständiges
     /// neues Projekt hochladen; die .csproj wird anschließend mit der Kopie verknüpft.
     /// </summary>
     public Task<CloudLink> SaveAsCopyAsync(string projectFile, string copyName,
         CancellationToken ct = default) => UploadNewAsync(projectFile, copyName, ct: ct);
 
     /// <summary>
-    /// Projekt herunterladen (§5.3): bestehende .csproj wird atomar ersetzt, neue Datei entsteht
+    /// Projekt herunterladen: bestehende .csproj wird atomar ersetzt, neue Datei entsteht
     /// neu. Die Version des Downloads gewinnt, die der Projektdaten dient nur als Rückfall.
     /// </summary>
     public async Task<CloudLink> DownloadAsync(long projectId, string projectFile,
@@ -141,8 +141,8 @@ public sealed class ProjectSync
     }
 
     /// <summary>
-    /// Verknüpftes Projekt frisch vom Server holen: ob es schreibgeschützt ist und wie es heißt
-    /// (§5.5). Abweichungen werden in die Koppelung übernommen.
+    /// Verknüpftes Projekt frisch vom Server holen: ob es schreibgeschützt ist und wie es heißt.
+    /// Abweichungen werden in die Koppelung übernommen.
     /// </summary>
     public async Task<CloudLink?> RefreshLinkAsync(string projectFile, CancellationToken ct = default)
     {
@@ -158,7 +158,7 @@ public sealed class ProjectSync
     }
 
     /// <summary>
-    /// Aufgabe starten und die Arbeitskopie herunterladen (§5.4). Hat die Aufgabe keine Vorlage,
+    /// Aufgabe starten und die Arbeitskopie herunterladen. Hat die Aufgabe keine Vorlage,
     /// legt der Aufrufer eine leere Arbeitskopie an (<paramref name="createEmptyProject"/>),
     /// die hochgeladen und verknüpft wird.
     /// </summary>
@@ -174,7 +174,7 @@ public sealed class ProjectSync
         }
         catch (AcademyApiException ex) when (ex.Is(AcademyErrorCodes.NoTemplate) && createEmptyProject is not null)
         {
-            // Arbeitskopie existiert schon ⇒ nicht anlegen, sondern herunterladen (§5.4).
+            // Arbeitskopie existiert schon ⇒ nicht anlegen, sondern herunterladen.
             var existing = await FindWorkingCopyAsync(assignmentId, ct).ConfigureAwait(false);
             // This check runs before anything is written, so an existing working copy is
             // downloaded rather than replaced by a blank local file.
@@ -189,7 +189,7 @@ public sealed class ProjectSync
             }
             catch (AcademyApiException race) when (race.Is(AcademyErrorCodes.AlreadyStarted))
             {
-                // Inzwischen angelegte Arbeitskopie gewinnt; keine zweite anlegen (§5.4).
+                // Inzwischen angelegte Arbeitskopie gewinnt; keine zweite anlegen.
                 existing = await FindWorkingCopyAsync(assignmentId, ct).ConfigureAwait(false);
                 // If the server reports already_started but the listing has no matching project,
                 // the original error propagates.
@@ -199,7 +199,7 @@ public sealed class ProjectSync
         }
     }
 
-    /// <summary>Existierende Arbeitskopie der Abgabe (Projektliste durchsuchen, §5.4).</summary>
+    /// <summary>Existierende Arbeitskopie der Abgabe (Projektliste durchsuchen).</summary>
     private async Task<ProjectInfo?> FindWorkingCopyAsync(long assignmentId, CancellationToken ct)
     {
         var listing = await _client.ListProjectsAsync(ct).ConfigureAwait(false);
@@ -210,7 +210,7 @@ public sealed class ProjectSync
         return null;
     }
 
-    /// <summary>Abgabe mit der aktuellen Fassung einreichen (§5.2): erst Save, dann Submit.</summary>
+    /// <summary>Abgabe mit der aktuellen Fassung einreichen: erst Save, dann Submit.</summary>
     public async Task<SubmissionInfo> SubmitAsync(long assignmentId, string projectFile,
         CancellationToken ct = default)
     {

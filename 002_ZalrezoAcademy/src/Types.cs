@@ -93,16 +93,16 @@ public static class AcademyErrorCodes
     public const string StorageQuotaExceeded = "storage_quota_exceeded";
     public const string AlreadySubmitted = "already_submitted";
 
-    /// <summary>Abgabe einreichen, bevor der Student die Arbeit gestartet hat (§5.4/§6.2.4).</summary>
+    /// <summary>Abgabe einreichen, bevor der Student die Arbeit gestartet hat.</summary>
     public const string NotStarted = "not_started";
 
-    /// <summary>Die Aufgabe hat keine Vorlage; der Client legt eine leere Arbeitskopie an (§5.4).</summary>
+    /// <summary>Die Aufgabe hat keine Vorlage; der Client legt eine leere Arbeitskopie an.</summary>
     public const string NoTemplate = "no_template";
 
-    /// <summary>Student ist der Aufgabe bereits mit eigener Arbeitskopie begegnet (§5.4).</summary>
+    /// <summary>Student ist der Aufgabe bereits mit eigener Arbeitskopie begegnet.</summary>
     public const string AlreadyStarted = "already_started";
 
-    /// <summary>Aufgabe abschalten, obwohl schon abgegeben wurde (§5.4/§6.2.4): neu öffnen
+    /// <summary>Aufgabe abschalten, obwohl schon abgegeben wurde: neu öffnen
     /// statt löschen.</summary>
     public const string HasSubmissions = "has_submissions";
 
